@@ -11,7 +11,7 @@ namespace TALVOTO
     public class Parse
     {
         [LispFunction("talvoto-parse-json2lisp")]
-        public static ResultBuffer Json2Lisp(ResultBuffer resbuf) // JSON to AutoLISP list
+        public static object Json2Lisp(ResultBuffer resbuf) // JSON to AutoLISP list
         {
             string errfmt = "(talvoto-parse-json2lisp json)";
             if (resbuf == null) return Acad.PromptError(errfmt + ": too few arguments ");
@@ -49,11 +49,11 @@ namespace TALVOTO
                 else { return Acad.PromptError(errfmt + ": no JSON objects found "); }
                 return result;
             }
-            catch (Exception ex) { return Acad.PromptError(errfmt + ": " + ex.Message + " "); }
+            catch (System.Exception ex) { return Acad.PromptError(errfmt + ": " + ex.Message + " "); }
         }
 
         [LispFunction("talvoto-parse-xml2lisp")]
-        public static ResultBuffer Xml2Lisp(ResultBuffer resbuf) // XML to AutoLISP list
+        public static object Xml2Lisp(ResultBuffer resbuf) // XML to AutoLISP list
         {
             string errfmt = "(talvoto-parse-xml2lisp xml)";
             if (resbuf == null)
@@ -101,7 +101,7 @@ namespace TALVOTO
                 else { return Acad.PromptError(errfmt + ": no JSON objects found "); }
                 return result;
             }
-            catch (Exception ex) { return Acad.PromptError(errfmt + ": " + ex.Message + " "); }
+            catch (System.Exception ex) { return Acad.PromptError(errfmt + ": " + ex.Message + " "); }
         }
 
         static void AddDictionary(ResultBuffer result, Dictionary<string, object> dict)
@@ -139,7 +139,7 @@ namespace TALVOTO
                         AddDictionary(result, dict0);
                         result.Add(new TypedValue((int)LispDataType.ListEnd));
                         break;
-                    case object[] objs:
+                    case System.Collections.IList objs: // object[], or ArrayList under Mono
                         foreach (var obj in objs) AddValue(result, obj);
                         result.Add(new TypedValue((int)LispDataType.ListEnd));
                         break;
@@ -178,7 +178,7 @@ namespace TALVOTO
                     AddDictionary(result, dict);
                     result.Add(new TypedValue((int)LispDataType.ListEnd));
                     break;
-                case object[] objs:
+                case System.Collections.IList objs: // object[], or ArrayList under Mono
                     result.Add(new TypedValue((int)LispDataType.ListBegin));
                     foreach (var item in objs) AddValue(result, item);
                     result.Add(new TypedValue((int)LispDataType.ListEnd));

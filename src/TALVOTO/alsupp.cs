@@ -16,7 +16,7 @@ namespace TALVOTO
             if (resbuf != null) { Acad.PromptError(errfmt + ": no arguments allowed "); }
             else
             {
-                string fncpath = Directory.GetCurrentDirectory() + "\\TalvoTo Functions Help.chm";
+                string fncpath = Path.Combine(Directory.GetCurrentDirectory(), "TalvoTo Functions Help.chm");
                 try
                 {
                     if (!File.Exists(fncpath))

@@ -31,7 +31,7 @@ namespace TALVOTO
                 Task<string> task = Task.Run(async () => await GetAsyncText(uri));
                 return task.Result;
             }
-            catch (Exception ex) { return Acad.PromptError(errfmt + ": " + ex.Message + " "); }
+            catch (System.Exception ex) { return Acad.PromptError(errfmt + ": " + ex.Message + " "); }
         }
 
         [LispFunction("talvoto-web-get-2file")]
@@ -69,7 +69,7 @@ namespace TALVOTO
                     return filename;
                 }
             }
-            catch (Exception ex) { return Acad.PromptError(errfmt + ": " + ex.Message + " "); }
+            catch (System.Exception ex) { return Acad.PromptError(errfmt + ": " + ex.Message + " "); }
         }
 
         public static async Task<string> GetAsyncText(string uri)
