@@ -383,14 +383,14 @@ namespace TALVOTO
             if (!IsRangeValid(strFullRange))
                 return (ResultBuffer)Acad.PromptError($"{func}: invalid range string ");
 
-            string regex = @"(?:\W|^)(\$?[A-Z]{1,3}(:\$?[A-Z]{1,3})?)(?!\w)";
+            string regex = @"(?:\W|^)(\$?[A-Z]{1,3}(:\$?[A-Z]{1,3})?)(?![\w$])";
             Regex r = new Regex(regex);
 
             XL.Worksheet ws;
             if (r.IsMatch(strFullRange))
                 return (ResultBuffer)Acad.PromptError($"{func}: entire columns not allowed ");
 
-            regex = @"(?:\W|^)(\$?[0-9]{1,7}(:\$?[0-9]{1,7})?)(?!\w)";
+            regex = @"(?:[^\w$]|^)(\$?[0-9]{1,7}(:\$?[0-9]{1,7})?)(?!\w)";
             r = new Regex(regex);
             if (r.IsMatch(strFullRange))
                 return (ResultBuffer)Acad.PromptError($"{func}: entire rows not allowed ");
@@ -502,14 +502,14 @@ namespace TALVOTO
             if (!IsRangeValid(strFullRange))
                 return (ResultBuffer)Acad.PromptError($"{func}: invalid range string ");
 
-            string regex = @"(?:\W|^)(\$?[A-Z]{1,3}(:\$?[A-Z]{1,3})?)(?!\w)";
+            string regex = @"(?:\W|^)(\$?[A-Z]{1,3}(:\$?[A-Z]{1,3})?)(?![\w$])";
             Regex r = new Regex(regex);
 
             XL.Worksheet ws;
             if (r.IsMatch(strFullRange))
                 return (ResultBuffer)Acad.PromptError($"{func}: entire columns not allowed ");
 
-            regex = @"(?:\W|^)(\$?[0-9]{1,7}(:\$?[0-9]{1,7})?)(?!\w)";
+            regex = @"(?:[^\w$]|^)(\$?[0-9]{1,7}(:\$?[0-9]{1,7})?)(?!\w)";
             r = new Regex(regex);
             if (r.IsMatch(strFullRange))
                 return (ResultBuffer)Acad.PromptError($"{func}: entire rows not allowed ");
