@@ -52,10 +52,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Circle : Entity
     {
-        public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
-        public Point3d Center { get; }
-        public Vector3d Normal { get; }
-        public double Radius { get; }
+        public Circle(Point3d center, Vector3d normal, double radius) { }
     }
 
     public class ViewTableRecord : DBObject

@@ -89,14 +89,14 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         public static TransientManager CurrentTransientManager { get; } = new TransientManager();
 
-        public List<DBObject> Transients { get; } = new List<DBObject>();
+        readonly List<DBObject> transients = new List<DBObject>();
 
         public bool AddTransient(DBObject drawable, TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers)
         {
-            Transients.Add(drawable);
+            transients.Add(drawable);
             return true;
         }
 
-        public bool EraseTransient(DBObject drawable, IntegerCollection viewportNumbers) => Transients.Remove(drawable);
+        public bool EraseTransient(DBObject drawable, IntegerCollection viewportNumbers) => transients.Remove(drawable);
     }
 }
