@@ -127,13 +127,13 @@ namespace Example
                 case bool b: return b ? "T" : "nil";
                 case string s: return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") + "\"";
                 case double _:
-                case decimal _:
                     string real = Convert.ToDouble(value).ToString("G6", CultureInfo.InvariantCulture);
                     return real.Contains(".") || real.Contains("E") ? real : real + ".0";
                 case ObjectId id: return $"<Entity name: {id.OldIdPtr.ToInt64():x}>";
                 case Point2d p: return $"({Print(p.X)} {Print(p.Y)})";
                 case Point3d p: return $"({Print(p.X)} {Print(p.Y)} {Print(p.Z)})";
-                case TypedValue tv: return tv.TypeCode == (int)LispDataType.T_atom ? "T" : Print(tv.Value);
+                // AutoCAD hands a real to AutoLISP only as a double: any other value fails the call.
+                case TypedValue tv: return tv.TypeCode == (int)LispDataType.T_atom ? "T" : Print(tv.TypeCode == (int)LispDataType.Double ? (double)tv.Value : tv.Value);
                 case ResultBuffer rb:
                     var open = new Stack<List<string>>();
                     var items = new List<string>();

@@ -13,8 +13,8 @@ namespace Tests
         [Fact]
         public void JsonObjectsBecomeAssociationLists()
         {
-            Assert.Equal("((\"a\" . 1) (\"b\" 1 2.5 \"x\" nil T nil) (\"c\" (\"d\" . T) (\"e\" (\"f\" . \"g\"))) (\"n\") (\"no\") (\"big\" . \"12345678901\"))",
-                Run(@"(talvoto-parse-json2lisp ""{\""a\"": 1, \""b\"": [1, 2.5, \""x\"", null, true, false], \""c\"": {\""d\"": true, \""e\"": {\""f\"": \""g\""}}, \""n\"": null, \""no\"": false, \""big\"": 12345678901}"")"));
+            Assert.Equal("((\"a\" . 1) (\"b\" 1 2.5 \"x\" nil T nil) (\"c\" (\"d\" . T) (\"e\" (\"f\" . \"g\"))) (\"n\") (\"no\") (\"big\" . \"12345678901\") (\"huge\") (\"r\" . 0.5))",
+                Run(@"(talvoto-parse-json2lisp ""{\""a\"": 1, \""b\"": [1, 2.5, \""x\"", null, true, false], \""c\"": {\""d\"": true, \""e\"": {\""f\"": \""g\""}}, \""n\"": null, \""no\"": false, \""big\"": 12345678901, \""huge\"": 1e30, \""r\"": 0.5}"")"));
             Assert.Equal("(((\"a\" . 1)) ((\"b\" (\"c\" . 2) (\"d\" 1 (2 3)))))",
                 Run(@"(talvoto-parse-json2lisp ""[{\""a\"": 1}, {\""b\"": {\""c\"": 2, \""d\"": [1, [2, 3]]}}]"")"));
         }

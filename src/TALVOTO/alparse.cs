@@ -128,7 +128,7 @@ namespace TALVOTO
                         result.Add(new TypedValue((int)LispDataType.DottedPair));
                         break;
                     case decimal num:
-                        result.Add(new TypedValue((int)LispDataType.Double, num));
+                        result.Add(new TypedValue((int)LispDataType.Double, (double)num));
                         result.Add(new TypedValue((int)LispDataType.DottedPair));
                         break;
                     case bool b:
@@ -144,6 +144,7 @@ namespace TALVOTO
                         result.Add(new TypedValue((int)LispDataType.ListEnd));
                         break;
                     default:
+                        result.Add(new TypedValue((int)LispDataType.ListEnd));
                         break;
                 }
             }
@@ -167,7 +168,7 @@ namespace TALVOTO
                     result.Add(new TypedValue((int)LispDataType.Text, num.ToString())); // 0L
                     break;
                 case decimal num:
-                    result.Add(new TypedValue((int)LispDataType.Double, num)); // 0.0
+                    result.Add(new TypedValue((int)LispDataType.Double, (double)num)); // 0.0
                     break;
                 case bool b:
                     if (b == false) { result.Add(new TypedValue((int)LispDataType.Nil)); break; } // false
