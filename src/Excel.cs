@@ -77,7 +77,7 @@ namespace TALVOTO
                 else
                 {
                     XLwb = XLapp.Workbooks.Add();
-                    if (Path.GetExtension(wbPath) == ".xlsx")
+                    if (Path.GetExtension(wbPath).Equals(".xlsx", StringComparison.OrdinalIgnoreCase))
                         XLwb.SaveAs(wbPath, XL.XlFileFormat.xlOpenXMLWorkbook, AccessMode: XL.XlSaveAsAccessMode.xlNoChange);
                     else
                         XLwb.SaveAs(wbPath, XL.XlFileFormat.xlWorkbookNormal, AccessMode: XL.XlSaveAsAccessMode.xlNoChange);
@@ -89,7 +89,9 @@ namespace TALVOTO
             {
                 if (XLwb != null)
                     XLwb.Close(0);
+                XLwb = null;
                 XLapp.Quit();
+                XLapp = null;
                 return Acad.PromptError($"{func}: could not retrieve or set workbook ");
             }
 
@@ -161,6 +163,7 @@ namespace TALVOTO
                 }
                 if (XLapp != null)
                     XLapp.Quit();
+                XLapp = null;
             }
             finally
             {
@@ -289,10 +292,10 @@ namespace TALVOTO
                 if (((XL.Worksheet)XLwb.ActiveSheet).Name == wsName)
                     reactivateFirstAfterDelete = true;
 
-                ((XL.Worksheet)(XLapp.ActiveWorkbook).Sheets[idx + 1]).Delete();
+                ((XL.Worksheet)(XLapp.ActiveWorkbook).Worksheets[idx + 1]).Delete();
 
                 if (reactivateFirstAfterDelete)
-                    ((XL.Worksheet)(XLapp.ActiveWorkbook).Sheets[1]).Activate();
+                    ((XL.Worksheet)(XLapp.ActiveWorkbook).Worksheets[1]).Activate();
 
                 CreateWSList();
                 return wsName;
@@ -712,6 +715,8 @@ namespace TALVOTO
                     Marshal.ReleaseComObject(XLwb);
                 if (XLapp != null)
                     Marshal.ReleaseComObject(XLapp);
+                XLwb = null;
+                XLapp = null;
             }
         }
     }

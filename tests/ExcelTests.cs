@@ -10,9 +10,10 @@ namespace Tests
         [Fact]
         public void XlsxRoundTrip()
         {
-            string book = Path.Combine(NewFolder(), "book.xlsx");
+            string book = Path.Combine(NewFolder(), "book.XLSX");
             Assert.Equal($"\"{book}\"", Run($"(talvoto-excel-wb-set \"{book}\")"));
-            Assert.Equal("\"book.xlsx\"", Run("(talvoto-excel-wb-name)"));
+            Assert.Equal("PK", File.ReadAllText(book).Substring(0, 2)); // a zip, as .xlsx is
+            Assert.Equal("\"book.XLSX\"", Run("(talvoto-excel-wb-name)"));
             Assert.Equal("\"Sheet2\"", Run("(talvoto-excel-ws-add \"Sheet2\")"));
             Assert.Equal("\"Data\"", Run("(talvoto-excel-ws-add \"Data\")"));
             Assert.Equal("\"Sheet2\"", Run("(talvoto-excel-ws-add \"SHEET2\")"));
@@ -87,17 +88,24 @@ namespace Tests
                 Run("(talvoto-excel-range-set \"A1:B2\" '(1 2 3))"));
             Assert.Equal("\nTALVOTO error: (talvoto-excel-wb-set wbPath): invalid file extension nil", Run("(talvoto-excel-wb-set \"/tmp/book.csv\")"));
             Assert.Equal("\nTALVOTO error: (talvoto-excel-wb-set wbPath): not a full path nil", Run("(talvoto-excel-wb-set \"book.xlsx\")"));
+            string folder = NewFolder(), book = Path.Combine(folder, "book.xlsx");
+            Directory.CreateDirectory(Path.Combine(folder, "taken.xlsx")); // saving there fails
+            Assert.Equal("\nTALVOTO error: (talvoto-excel-wb-set wbPath): could not retrieve or set workbook nil", Run($"(talvoto-excel-wb-set \"{folder}/taken.xlsx\")"));
+            Assert.Equal($"\"{book}\"", Run($"(talvoto-excel-wb-set \"{book}\")"));
         }
 
         [Fact]
         public void QuittingClosesTheWorkbookWithoutSaving()
         {
             string book = Path.Combine(NewFolder(), "book.xlsx");
-            var output = new StringWriter();
-            Console.SetOut(output);
-            Console.SetIn(new StringReader($"(talvoto-excel-wb-set \"{book}\")\n(talvoto-excel-range-set \"A1\" 5)\n"));
-            Example.Lisp.Main(new string[0]);
-            Assert.Contains("; error: System.ArgumentException", output.ToString());
+            var example = new System.Diagnostics.ProcessStartInfo("mono", $"\"{new Uri(typeof(Example.Lisp).Assembly.CodeBase).LocalPath}\"")
+                { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            using (var process = System.Diagnostics.Process.Start(example)) // AutoCAD, which ends when it quits
+            {
+                process.StandardInput.Write($"(talvoto-excel-wb-set \"{book}\")\n(talvoto-excel-range-set \"A1\" 5)\n");
+                process.StandardInput.Close();
+                Assert.Contains("; error: System.ArgumentException", process.StandardOutput.ReadToEnd());
+            }
             Run($"(talvoto-excel-wb-set \"{book}\")");
             Assert.Equal("((nil))", Run("(talvoto-excel-range-get \"A1\")"));
         }

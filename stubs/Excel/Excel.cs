@@ -22,13 +22,16 @@ namespace Microsoft.Office.Interop.Excel
     {
         public bool Visible { get; set; }
         public bool DisplayAlerts { get; set; }
-        public Workbooks Workbooks => new Workbooks(this);
+        bool quit;
+
+        // Once quit, Excel is gone: its workbooks can no longer be reached.
+        public Workbooks Workbooks => quit ? throw new COMException("The RPC server is unavailable.", unchecked((int)0x800706BA)) : new Workbooks(this);
         public Workbook ActiveWorkbook { get; internal set; }
         public Sheets Worksheets => ActiveWorkbook.Worksheets;
 
         public Range get_Range(object Cell1) => ActiveWorkbook.Resolve((string)Cell1, null);
 
-        public void Quit() { ActiveWorkbook = null; }
+        public void Quit() { ActiveWorkbook = null; quit = true; }
     }
 
     public class ApplicationClass : Application { }
@@ -57,6 +60,7 @@ namespace Microsoft.Office.Interop.Excel
     public class Workbook
     {
         readonly Application application;
+        bool closed;
 
         internal Workbook(Application application, IWorkbook book, string fullName)
         {
@@ -111,8 +115,11 @@ namespace Microsoft.Office.Interop.Excel
             Save();
         }
 
+        // A closed workbook can't be closed again.
         public void Close(object SaveChanges)
         {
+            if (closed) throw Error();
+            closed = true;
             if (Convert.ToBoolean(SaveChanges)) Save();
             if (application.ActiveWorkbook == this) application.ActiveWorkbook = null;
         }
