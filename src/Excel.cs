@@ -563,23 +563,25 @@ namespace TALVOTO
         {
             object[,] result = new object[rows, cols];
 
-            int[] badVals = new int[] { 5000, 5002, 5004, 5006, 5007, 5008, 5009, 5014, 5016, 5017, 5018 };
+            int[] badVals = new int[] { (int)LispDataType.None, (int)LispDataType.Point2d, (int)LispDataType.Angle,
+                (int)LispDataType.ObjectId, (int)LispDataType.SelectionSet, (int)LispDataType.Orientation, (int)LispDataType.Point3d,
+                (int)LispDataType.Void, (int)LispDataType.ListBegin, (int)LispDataType.ListEnd, (int)LispDataType.DottedPair };
 
             List<TypedValue> lst = new List<TypedValue>();
             foreach (TypedValue tv in inArray)
             {
                 switch (tv.TypeCode)
                 {
-                    case 5009:
+                    case (int)LispDataType.Point3d:
                         var p3d = (Point3d)tv.Value;
-                        lst.Add(new TypedValue(5001, p3d.X));
-                        lst.Add(new TypedValue(5001, p3d.Y));
-                        lst.Add(new TypedValue(5001, p3d.Z));
+                        lst.Add(new TypedValue((int)LispDataType.Double, p3d.X));
+                        lst.Add(new TypedValue((int)LispDataType.Double, p3d.Y));
+                        lst.Add(new TypedValue((int)LispDataType.Double, p3d.Z));
                         break;
-                    case 5002:
+                    case (int)LispDataType.Point2d:
                         var p2d = (Point2d)tv.Value;
-                        lst.Add(new TypedValue(5001, p2d.X));
-                        lst.Add(new TypedValue(5001, p2d.Y));
+                        lst.Add(new TypedValue((int)LispDataType.Double, p2d.X));
+                        lst.Add(new TypedValue((int)LispDataType.Double, p2d.Y));
                         break;
                     default:
                         lst.Add(tv);
@@ -597,16 +599,16 @@ namespace TALVOTO
                 {
                     switch (tv.TypeCode)
                     {
-                        case 5001:
-                        case 5003:
-                        case 5005:
-                        case 5010:
+                        case (int)LispDataType.Double:
+                        case (int)LispDataType.Int16:
+                        case (int)LispDataType.Text:
+                        case (int)LispDataType.Int32:
                             result[r, c] = tv.Value;
                             break;
-                        case 5019:
+                        case (int)LispDataType.Nil:
                             result[r, c] = null;
                             break;
-                        case 5021:
+                        case (int)LispDataType.T_atom:
                             result[r, c] = "=TRUE";
                             break;
                         default:

@@ -30,7 +30,7 @@ namespace TALVOTO
             try
             {
                 ResultBuffer rtnb = new ResultBuffer();
-                rtnb.Add(new TypedValue(5016));
+                rtnb.Add(new TypedValue((int)LispDataType.ListBegin));
 
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
@@ -40,16 +40,16 @@ namespace TALVOTO
                         BlockTableRecord btr = (BlockTableRecord)tr.GetObject(btrId, OpenMode.ForRead);
                         if (!btr.IsLayout && !btr.IsFromExternalReference && !btr.IsAnonymous)
                         {
-                            rtnb.Add(new TypedValue(5016));
-                            rtnb.Add(new TypedValue(5005, btr.Name));
-                            rtnb.Add(new TypedValue(5006, btr.ObjectId));
-                            rtnb.Add(new TypedValue(5018));
+                            rtnb.Add(new TypedValue((int)LispDataType.ListBegin));
+                            rtnb.Add(new TypedValue((int)LispDataType.Text, btr.Name));
+                            rtnb.Add(new TypedValue((int)LispDataType.ObjectId, btr.ObjectId));
+                            rtnb.Add(new TypedValue((int)LispDataType.DottedPair));
                         }
                     }
                     bt.Dispose();
                     tr.Commit();
                 }
-                rtnb.Add(new TypedValue(5017));
+                rtnb.Add(new TypedValue((int)LispDataType.ListEnd));
                 return rtnb;
 
             }
@@ -72,9 +72,9 @@ namespace TALVOTO
             TypedValue[] vs = resbuf.AsArray();
             if (vs.Length != 1) return (ResultBuffer)PromptError(ERR + ": too many arguments ");
 
-            if (vs[0].TypeCode != 5005)
+            if (vs[0].TypeCode != (int)LispDataType.Text)
             {
-                object ob = vs[0].TypeCode == 5019 ? "nil" : vs[0].Value;
+                object ob = vs[0].TypeCode == (int)LispDataType.Nil ? "nil" : vs[0].Value;
                 return (ResultBuffer)PromptError(ERR + string.Format(": bad argument type: stringp {0} ", ob));
             }
 
@@ -84,12 +84,12 @@ namespace TALVOTO
             if (ids != null && ids.Any())
             {
                 ResultBuffer rtnb = new ResultBuffer();
-                rtnb.Add(new TypedValue(5016));
+                rtnb.Add(new TypedValue((int)LispDataType.ListBegin));
                 foreach (ObjectId id in ids)
                 {
-                    rtnb.Add(new TypedValue(5006, id));
+                    rtnb.Add(new TypedValue((int)LispDataType.ObjectId, id));
                 }
-                rtnb.Add(new TypedValue(5017));
+                rtnb.Add(new TypedValue((int)LispDataType.ListEnd));
 
                 return rtnb;
             }
@@ -111,9 +111,9 @@ namespace TALVOTO
             TypedValue[] vs = resbuf.AsArray();
             if (vs.Length != 1) return PromptError(ERR + ": too many arguments ");
 
-            if (vs[0].TypeCode != 5005)
+            if (vs[0].TypeCode != (int)LispDataType.Text)
             {
-                object ob = vs[0].TypeCode == 5019 ? "nil" : vs[0].Value;
+                object ob = vs[0].TypeCode == (int)LispDataType.Nil ? "nil" : vs[0].Value;
                 return PromptError(ERR + string.Format(": bad argument type: stringp {0} ", ob));
             }
 
@@ -156,17 +156,17 @@ namespace TALVOTO
                 ResultBuffer rtnb = new ResultBuffer();
                 System.Collections.IDictionaryEnumerator enumerator = db.SummaryInfo.CustomProperties;
 
-                rtnb.Add(new TypedValue(5016));
+                rtnb.Add(new TypedValue((int)LispDataType.ListBegin));
                 while (enumerator.MoveNext())
                 {
                     System.Collections.DictionaryEntry item = enumerator.Entry;
-                    rtnb.Add(new TypedValue(5016));
-                    rtnb.Add(new TypedValue(5005, item.Key));
-                    rtnb.Add(new TypedValue(5005, item.Value));
-                    rtnb.Add(new TypedValue(5018));
+                    rtnb.Add(new TypedValue((int)LispDataType.ListBegin));
+                    rtnb.Add(new TypedValue((int)LispDataType.Text, item.Key));
+                    rtnb.Add(new TypedValue((int)LispDataType.Text, item.Value));
+                    rtnb.Add(new TypedValue((int)LispDataType.DottedPair));
 
                 }
-                rtnb.Add(new TypedValue(5017));
+                rtnb.Add(new TypedValue((int)LispDataType.ListEnd));
 
                 return rtnb;
 
@@ -190,9 +190,9 @@ namespace TALVOTO
             TypedValue[] vs = resbuf.AsArray();
             if (vs.Length != 1) return PromptError(ERR + ": too many arguments ");
 
-            if (vs[0].TypeCode != 5005)
+            if (vs[0].TypeCode != (int)LispDataType.Text)
             {
-                object ob = vs[0].TypeCode == 5019 ? "nil" : vs[0].Value;
+                object ob = vs[0].TypeCode == (int)LispDataType.Nil ? "nil" : vs[0].Value;
                 return PromptError(ERR + string.Format(": bad argument type: stringp {0} ", ob));
             }
 
@@ -241,9 +241,9 @@ namespace TALVOTO
             if ((resbuf == null) || vs.Length < 2) return (ResultBuffer)PromptError(ERR + ": too few arguments ");
             if (vs.Length > 2) return (ResultBuffer)PromptError(ERR + ": too many arguments ");
 
-            if (vs[0].TypeCode != 5005)
+            if (vs[0].TypeCode != (int)LispDataType.Text)
             {
-                object ob = vs[0].TypeCode == 5019 ? "nil" : vs[0].Value;
+                object ob = vs[0].TypeCode == (int)LispDataType.Nil ? "nil" : vs[0].Value;
                 return (ResultBuffer)PromptError(ERR + string.Format(": bad argument type: stringp {0} ", ob));
             }
 
@@ -252,9 +252,9 @@ namespace TALVOTO
             if (charRestriction) return (ResultBuffer)PromptError(ERR + ": invalid char in key ");
             if (propertyname.Length > 256) return (ResultBuffer)PromptError(ERR + ": key 256 chr max ");
 
-            if (vs[1].TypeCode != 5005)
+            if (vs[1].TypeCode != (int)LispDataType.Text)
             {
-                object ob = vs[1].TypeCode == 5019 ? "nil" : vs[1].Value;
+                object ob = vs[1].TypeCode == (int)LispDataType.Nil ? "nil" : vs[1].Value;
                 return (ResultBuffer)PromptError(ERR + string.Format(": bad argument type: stringp {0} ", ob));
             }
 
@@ -292,10 +292,10 @@ namespace TALVOTO
                 db.SummaryInfo = sib.ToDatabaseSummaryInfo();
 
                 ResultBuffer rtnb = new ResultBuffer();
-                rtnb.Add(new TypedValue(5016));
-                rtnb.Add(new TypedValue(5005, propertyname));
-                rtnb.Add(new TypedValue(5005, propertyvalue));
-                rtnb.Add(new TypedValue(5018));
+                rtnb.Add(new TypedValue((int)LispDataType.ListBegin));
+                rtnb.Add(new TypedValue((int)LispDataType.Text, propertyname));
+                rtnb.Add(new TypedValue((int)LispDataType.Text, propertyvalue));
+                rtnb.Add(new TypedValue((int)LispDataType.DottedPair));
 
                 return rtnb;
 
@@ -324,34 +324,34 @@ namespace TALVOTO
             TypedValue[] vs = resbuf.AsArray();
 
             var msg = "\nSpecify radius: ";
-            if (vs.Length == 1 && vs[0].TypeCode != 5002 && vs[0].TypeCode != 5009)
+            if (vs.Length == 1 && vs[0].TypeCode != (int)LispDataType.Point2d && vs[0].TypeCode != (int)LispDataType.Point3d)
             {
-                object ob = vs[0].TypeCode == 5019 ? "nil" : vs[0].Value;
+                object ob = vs[0].TypeCode == (int)LispDataType.Nil ? "nil" : vs[0].Value;
                 return PromptError(ERR + string.Format(": bad argument type: point {0} ", ob));
             }
             else if (vs.Length > 2)
             {
                 return PromptError(ERR + ": too many arguments ");
             }
-            else if (vs.Length == 2 && (vs[0].TypeCode != 5002 || vs[0].TypeCode != 5009) && vs[1].TypeCode != 5005)
+            else if (vs.Length == 2 && (vs[0].TypeCode != (int)LispDataType.Point2d || vs[0].TypeCode != (int)LispDataType.Point3d) && vs[1].TypeCode != (int)LispDataType.Text)
             {
                 return PromptError(ERR + ": invalid argument passed ");
             }
 
-            if (vs.Length == 2 && vs[1].TypeCode == 5005)
+            if (vs.Length == 2 && vs[1].TypeCode == (int)LispDataType.Text)
             {
-                msg = (string)(new TypedValue(5005, vs[1].Value).Value);
+                msg = (string)(new TypedValue((int)LispDataType.Text, vs[1].Value).Value);
             }
 
             Point3d basePt = new Point3d();
-            if (vs[0].TypeCode == 5002)
+            if (vs[0].TypeCode == (int)LispDataType.Point2d)
             {
-                var pt2d = (Point2d)(new TypedValue(5002, vs[0].Value).Value);
+                var pt2d = (Point2d)(new TypedValue((int)LispDataType.Point2d, vs[0].Value).Value);
                 basePt = new Point3d(pt2d.X, pt2d.Y, 0.0);
             }
             else
             {
-                basePt = (Point3d)(new TypedValue(5009, vs[0].Value).Value);
+                basePt = (Point3d)(new TypedValue((int)LispDataType.Point3d, vs[0].Value).Value);
             }
 
             DBObjectCollection Markers = new DBObjectCollection();
