@@ -545,9 +545,7 @@ namespace TALVOTO
             int rows = rng.Rows.Count;
             int cols = rng.Columns.Count;
 
-            object[,] rngValues = new object[rows, cols];
-
-            rngValues = TryValidArray(rows, cols, AcadArg.Skip(1).ToArray());
+            object[,] rngValues = TryValidArray(rows, cols, AcadArg.Skip(1).ToArray());
 
             if (rngValues == null)
                 return (ResultBuffer)Acad.PromptError($"{func}: argument lstVals invalid for provided range ");
@@ -633,7 +631,7 @@ namespace TALVOTO
         {
             try
             {
-                var b = XLwb.Names.Item(rangeName);
+                XLwb.Names.Item(rangeName);
                 return true;
             }
             catch
@@ -659,7 +657,7 @@ namespace TALVOTO
         {
             try
             {
-                var b = XLapp.get_Range(strRange);
+                XLapp.get_Range(strRange);
                 return true;
             }
             catch
@@ -681,7 +679,6 @@ namespace TALVOTO
 
         private static void CreateWSList()
         {
-            WSList = null;
             WSList = new List<string>();
             foreach (XL.Worksheet ws in XLwb.Worksheets)
             {
@@ -692,7 +689,6 @@ namespace TALVOTO
 
         private static void Worksheets2ResultBuffer()
         {
-            RBWorksheetList = null;
             RBWorksheetList = new ResultBuffer();
             RBWorksheetList.Add(new TypedValue((int)LispDataType.ListBegin));
             foreach (string ws in WSList)

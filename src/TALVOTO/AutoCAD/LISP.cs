@@ -119,7 +119,6 @@ namespace TALVOTO
 
             var value = (string)vs[0].Value;
 
-            string strret = null;
             try
             {
                 DatabaseSummaryInfoBuilder sib = new DatabaseSummaryInfoBuilder(db.SummaryInfo);
@@ -128,8 +127,7 @@ namespace TALVOTO
                 {
                     if (key.ToUpper() == value.ToUpper())
                     {
-                        strret = (string)dbsi[key];
-                        return strret;
+                        return (string)dbsi[key];
                     }
 
                 }
@@ -340,18 +338,18 @@ namespace TALVOTO
 
             if (vs.Length == 2 && vs[1].TypeCode == (int)LispDataType.Text)
             {
-                msg = (string)(new TypedValue((int)LispDataType.Text, vs[1].Value).Value);
+                msg = (string)vs[1].Value;
             }
 
             Point3d basePt = new Point3d();
             if (vs[0].TypeCode == (int)LispDataType.Point2d)
             {
-                var pt2d = (Point2d)(new TypedValue((int)LispDataType.Point2d, vs[0].Value).Value);
+                var pt2d = (Point2d)vs[0].Value;
                 basePt = new Point3d(pt2d.X, pt2d.Y, 0.0);
             }
             else
             {
-                basePt = (Point3d)(new TypedValue((int)LispDataType.Point3d, vs[0].Value).Value);
+                basePt = (Point3d)vs[0].Value;
             }
 
             DBObjectCollection Markers = new DBObjectCollection();
