@@ -441,23 +441,23 @@ namespace TALVOTO
                         case string strCell:
                             rb.Add(new TypedValue((int)LispDataType.Text, strCell));
                             break;
-                        case double strCell:
-                            if (int.TryParse(strCell.ToString(), out int i))
+                        case double numCell:
+                            if (int.TryParse(numCell.ToString(), out int i))
                             {
                                 rb.Add(new TypedValue((int)LispDataType.Int32, i));
                             }
                             else
                             {
-                                rb.Add(new TypedValue((int)LispDataType.Double, strCell));
+                                rb.Add(new TypedValue((int)LispDataType.Double, numCell));
                             }
                             break;
-                        case bool strCell:
-                            if (strCell)
+                        case bool boolCell:
+                            if (boolCell)
                                 rb.Add(new TypedValue((int)LispDataType.T_atom));
                             else
                                 rb.Add(new TypedValue((int)LispDataType.Nil));
                             break;
-                        case int strCell:
+                        case int errCell:
                             rb.Add(new TypedValue((int)LispDataType.Text, "!TALVOTO!CELL!ERROR!"));
                             break;
                         default:

@@ -19,23 +19,23 @@ namespace TALVOTO
             if (vals.Length != 1) return Acad.PromptError(errfmt + ": too many arguments ");
             if (vals[0].TypeCode != (int)LispDataType.Text)
             {
-                object snoop = (vals[0].TypeCode == (short)LispDataType.Nil) ? "nil" : vals[0].Value;
-                return Acad.PromptError(errfmt + $": bad argument type: stringp {snoop} ");
+                object argValue = (vals[0].TypeCode == (short)LispDataType.Nil) ? "nil" : vals[0].Value;
+                return Acad.PromptError(errfmt + $": bad argument type: stringp {argValue} ");
             }
             string json = (string)vals[0].Value;
             try
             {
                 Dictionary<string, object> jsDictionary = new Dictionary<string, object>();
-                var strs = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(json);
-                if (strs.Count == 0) { jsDictionary = new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>; }
+                var jsObjects = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(json);
+                if (jsObjects.Count == 0) { jsDictionary = new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>; }
                 ResultBuffer result = new ResultBuffer();
-                if (strs.Count != 0)
+                if (jsObjects.Count != 0)
                 {
                     result.Add(new TypedValue((int)LispDataType.ListBegin));
-                    foreach (var str in strs)
+                    foreach (var jsObject in jsObjects)
                     {
                         result.Add(new TypedValue((int)LispDataType.ListBegin));
-                        AddDictionary(result, str);
+                        AddDictionary(result, jsObject);
                         result.Add(new TypedValue((int)LispDataType.ListEnd));
                     }
                     result.Add(new TypedValue((int)LispDataType.ListEnd));
@@ -67,8 +67,8 @@ namespace TALVOTO
             }
             if (vals[0].TypeCode != (int)LispDataType.Text)
             {
-                object snoop = (vals[0].TypeCode == (short)LispDataType.Nil) ? "nil" : vals[0].Value;
-                return Acad.PromptError(errfmt + $": bad argument type: stringp {snoop} ");
+                object argValue = (vals[0].TypeCode == (short)LispDataType.Nil) ? "nil" : vals[0].Value;
+                return Acad.PromptError(errfmt + $": bad argument type: stringp {argValue} ");
             }
             string strXml = (string)vals[0].Value;
             try
@@ -78,16 +78,16 @@ namespace TALVOTO
                 doc.LoadXml(strXml);
                 strXml = JsonConvert.SerializeXmlNode(doc);
                 Dictionary<string, object> jsDictionary = new Dictionary<string, object>();
-                var strs = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(strXml);
-                if (strs.Count == 0) { jsDictionary = new JavaScriptSerializer().DeserializeObject(strXml) as Dictionary<string, object>; }
+                var jsObjects = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(strXml);
+                if (jsObjects.Count == 0) { jsDictionary = new JavaScriptSerializer().DeserializeObject(strXml) as Dictionary<string, object>; }
                 ResultBuffer result = new ResultBuffer();
-                if (strs.Count != 0)
+                if (jsObjects.Count != 0)
                 {
                     result.Add(new TypedValue((int)LispDataType.ListBegin));
-                    foreach (var str in strs)
+                    foreach (var jsObject in jsObjects)
                     {
                         result.Add(new TypedValue((int)LispDataType.ListBegin));
-                        AddDictionary(result, str);
+                        AddDictionary(result, jsObject);
                         result.Add(new TypedValue((int)LispDataType.ListEnd));
                     }
                     result.Add(new TypedValue((int)LispDataType.ListEnd));

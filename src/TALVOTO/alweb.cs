@@ -21,8 +21,8 @@ namespace TALVOTO
             if (vals.Length != 1) return Acad.PromptError(errfmt + ": too many arguments ");
             if (vals[0].TypeCode != (int)LispDataType.Text)
             {
-                object snoop = (vals[0].TypeCode == (short)LispDataType.Nil) ? "nil" : vals[0].Value;
-                return Acad.PromptError(errfmt + $": bad argument type: stringp {snoop} ");
+                object argValue = (vals[0].TypeCode == (short)LispDataType.Nil) ? "nil" : vals[0].Value;
+                return Acad.PromptError(errfmt + $": bad argument type: stringp {argValue} ");
             }
             string uri = (string)vals[0].Value;
             if (uri.Length > 2000) return Acad.PromptError(errfmt + ": url 2000 chr max ");
@@ -44,14 +44,14 @@ namespace TALVOTO
             if (vals.Length > 2) return Acad.PromptError(errfmt + ": too many arguments ");
             if (vals[0].TypeCode != (int)LispDataType.Text)
             {
-                object snoop = (vals[0].TypeCode == (short)LispDataType.Nil) ? "nil" : vals[0].Value;
-                Acad.PromptError(errfmt + $": bad argument type: stringp {snoop} ");
+                object argValue = (vals[0].TypeCode == (short)LispDataType.Nil) ? "nil" : vals[0].Value;
+                Acad.PromptError(errfmt + $": bad argument type: stringp {argValue} ");
                 return null;
             }
             if (vals[1].TypeCode != (int)LispDataType.Text)
             {
-                object snoop = (vals[1].TypeCode == (short)LispDataType.Nil) ? "nil" : vals[1].Value;
-                return Acad.PromptError(errfmt + $": bad argument type: stringp {snoop} ");
+                object argValue = (vals[1].TypeCode == (short)LispDataType.Nil) ? "nil" : vals[1].Value;
+                return Acad.PromptError(errfmt + $": bad argument type: stringp {argValue} ");
             }
             string uri = (string)vals[0].Value;
             string filename = (string)vals[1].Value;

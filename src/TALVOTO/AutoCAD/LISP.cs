@@ -353,7 +353,7 @@ namespace TALVOTO
             }
 
             DBObjectCollection Markers = new DBObjectCollection();
-            Autodesk.AutoCAD.Geometry.IntegerCollection jig = new Autodesk.AutoCAD.Geometry.IntegerCollection();
+            Autodesk.AutoCAD.Geometry.IntegerCollection viewportNumbers = new Autodesk.AutoCAD.Geometry.IntegerCollection();
 
             var ucsPt = basePt.TransformBy(AcEd.CurrentUserCoordinateSystem);
             PointMonitorEventHandler monitor = null;
@@ -366,7 +366,7 @@ namespace TALVOTO
                     if (IsOrthModeOn()) pt = GetOrthoPoint(basePt, pt);
                     for (int i = 0; i < Markers.Count; i++)
                     {
-                        TransientManager.CurrentTransientManager.EraseTransient(Markers[i], jig);
+                        TransientManager.CurrentTransientManager.EraseTransient(Markers[i], viewportNumbers);
                         Markers[i].Dispose();
                     }
                     Markers.Clear();
@@ -375,7 +375,7 @@ namespace TALVOTO
                     c.ColorIndex = 20;
                     Markers.Add(c);
 
-                    TransientManager.CurrentTransientManager.AddTransient(c, TransientDrawingMode.DirectShortTerm, 128, jig);
+                    TransientManager.CurrentTransientManager.AddTransient(c, TransientDrawingMode.DirectShortTerm, 128, viewportNumbers);
                 };
 
                 AcEd.PointMonitor += monitor;
@@ -404,7 +404,7 @@ namespace TALVOTO
             {
                 for (int i = 0; i < Markers.Count; i++)
                 {
-                    TransientManager.CurrentTransientManager.EraseTransient(Markers[i], jig);
+                    TransientManager.CurrentTransientManager.EraseTransient(Markers[i], viewportNumbers);
                     Markers[i].Dispose();
                 }
                 Markers.Clear();
