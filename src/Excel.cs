@@ -87,9 +87,7 @@ namespace TALVOTO
             }
             catch
             {
-                if (XLwb != null)
-                    XLwb.Close(0);
-                XLwb = null;
+                Reset_WB();
                 XLapp.Quit();
                 XLapp = null;
                 return Acad.PromptError($"{func}: could not retrieve or set workbook ");
